@@ -27,9 +27,7 @@ long CreateEvent(void *attributes, int manualReset, int initialState, const char
 
 int CloseHandle(long handle)
 {
-    int ok = close((int)handle) == 0;
-    errno = 0;
-    return ok;
+    return close((int)handle) == 0;
 }
 
 int CeRunAppAtTime(const char *app, const SYSTEMTIME *time)

@@ -14,12 +14,17 @@ namespace EmailSchedulerService.Tests
     {
         static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EmailSchedulerService.exe");
         static readonly string AllDays = "Monday Tuesday Wednesday Thursday Friday Saturday Sunday";
-        readonly string settings = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), ".mono/registry/CurrentUser/software/syteria/es settings");
+        readonly string home = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+
+        string KeyFolder(string subkey)
+        {
+            return Path.Combine(home, ".mono/registry/CurrentUser/software/syteria/es settings", subkey);
+        }
 
         // Writes a key as Mono keeps it: name, value, name, value ...
         void SetKey(string subkey, params string[] values)
         {
-            string dir = Path.Combine(settings, subkey);
+            string dir = KeyFolder(subkey);
             Directory.CreateDirectory(dir);
             XElement key = new XElement("values");
             for (int i = 0; i < values.Length; i += 2)
@@ -44,7 +49,7 @@ namespace EmailSchedulerService.Tests
             ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Exe + "\"");
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
-            info.EnvironmentVariables["HOME"] = Path.GetFullPath(Path.Combine(settings, "../../../../../.."));
+            info.EnvironmentVariables["HOME"] = home;
             using (Process process = Process.Start(info))
             {
                 // A run that never ends is killed, so its test fails instead of hanging.
@@ -57,7 +62,7 @@ namespace EmailSchedulerService.Tests
 
         string Value(string name)
         {
-            return XDocument.Load(Path.Combine(settings, "values.xml")).Root.Elements()
+            return XDocument.Load(Path.Combine(KeyFolder(""), "values.xml")).Root.Elements()
                 .Single(v => (string)v.Attribute("name") == name).Value;
         }
 
