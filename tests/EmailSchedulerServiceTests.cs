@@ -104,10 +104,9 @@ namespace EmailSchedulerService.Tests
         }
 
         // Days: all, today only (tomorrow is a weekend day) or tomorrow only (today is one).
+        // The runs inside and after the period are checked by the provisioning tests above.
         [Theory]
         [InlineData("all", "23:59:58", "23:59:59", 0, "23:59:58")]
-        [InlineData("all", "00:00:00", "23:59:59", 0, "23:59:59")]
-        [InlineData("all", "00:00:00", "00:00:01", 1, "00:00:00")]
         [InlineData("today", "00:00:00", "00:00:01", 1, "00:00:02")]
         [InlineData("tomorrow", "00:00:00", "23:59:59", 1, "00:00:00")]
         public void NextRunIsAtThePeriodsNextBoundary(string days, string startTime, string endTime, int inDays, string time)
