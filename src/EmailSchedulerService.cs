@@ -30,8 +30,8 @@ namespace EmailSchedulerService
                 {
                     //This runs the MainEventWatcher class, which applies the settings and schedules the next run.
 
-                    MainEventWatcher mainEventWatcherer = new MainEventWatcher();
-                    mainEventWatcherer.MainLoop();
+                    MainEventWatcher mainEventWatcher = new MainEventWatcher();
+                    mainEventWatcher.MainLoop();
                 }
             }
             finally
