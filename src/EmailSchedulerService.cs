@@ -182,7 +182,7 @@ namespace EmailSchedulerService
             // Inside the period the start settings apply. In every other case, including exactly
             // at the start time, the end settings apply.
             if (diffStart.Ticks < 0 && diffEnd.Ticks > 0)
-                this.RunStartprovision();
+                this.RunStartProvision();
             else
                 this.RunEndProvision();
 
@@ -272,7 +272,7 @@ namespace EmailSchedulerService
 
         }
 
-        private void RunStartprovision()
+        private void RunStartProvision()
         {
             string wapString = "<wap-provisioningdoc><characteristic type=\"EMAIL2\">";
             int I = 0;
