@@ -69,7 +69,7 @@ namespace EmailSchedulerService
             // The first module is the executable itself. Its full path is what gets registered to
             // be relaunched.
             string fullyQualified = mod[0].FullyQualifiedName;
-            bool AddHourtoday = false;
+            bool todayIsWeekday = false;
             System.DateTime sT;
             System.DateTime eT;
 
@@ -89,9 +89,8 @@ namespace EmailSchedulerService
 
                 if (this.strDaysOfWeek.IndexOf(System.DateTime.Now.DayOfWeek.ToString()) > -1)
                 {
-                    // This marks today as a weekday. The standby branch uses it to detect a switch
-                    // between weekday and weekend.
-                    AddHourtoday = true;
+                    // The standby branch uses this to detect a switch between weekday and weekend.
+                    todayIsWeekday = true;
                     // DateTime.Parse of a time-only string gives today's date, so only TimeOfDay
                     // is meaningful here.
                     sT = System.DateTime.Parse(StartTime);
@@ -134,12 +133,12 @@ namespace EmailSchedulerService
                     // If tomorrow leaves the weekday set, tomorrow's run uses the weekend start
                     // instead. For example, a Friday weekday start of 08:00 with a weekend start
                     // of 10:00 gives Saturday 10:00.
-                    if ((AddHourtoday == true) && (strDaysOfWeek.IndexOf(sT.DayOfWeek.ToString()) == -1))
+                    if ((todayIsWeekday == true) && (strDaysOfWeek.IndexOf(sT.DayOfWeek.ToString()) == -1))
                     {
                         sT = System.DateTime.Parse(StartTimeWE);
                         sT = sT.Add(new TimeSpan(1, 0, 0, 0));
                     }
-                    else if ((AddHourtoday == false) && (strDaysOfWeek.IndexOf(sT.DayOfWeek.ToString()) > -1))
+                    else if ((todayIsWeekday == false) && (strDaysOfWeek.IndexOf(sT.DayOfWeek.ToString()) > -1))
                     {
                         // This covers the reverse case: leaving the weekend for a weekday uses the
                         // weekday start time.
@@ -156,7 +155,7 @@ namespace EmailSchedulerService
         {
             GetSettings();
 
-            //this checks to see if today is a weekday (stDaysOfWeek) and whether to base
+            //this checks to see if today is a weekday (strDaysOfWeek) and whether to base
             //on weekday or weekend sync times.
 
             System.DateTime sT;
