@@ -189,7 +189,7 @@ namespace EmailSchedulerService
 
         private void RunEndProvision()
         {
-            string tStr = "<wap-provisioningdoc><characteristic type=\"EMAIL2\">";
+            string wapString = "<wap-provisioningdoc><characteristic type=\"EMAIL2\">";
             int I = 0;
             List<string> syncStart = new List<string>();
 
@@ -218,9 +218,9 @@ namespace EmailSchedulerService
                         {
                             // The GUID and linger are inserted without escaping, so they must not
                             // contain quotes, angle brackets or ampersands, or LoadXml throws.
-                            tStr += "<characteristic type =\"" + guid +  "\">";
-                            tStr += "<parm name=\"LINGER\" value = \"" + endLinger + "\"/>";
-                            tStr += "</characteristic>";
+                            wapString += "<characteristic type =\"" + guid +  "\">";
+                            wapString += "<parm name=\"LINGER\" value = \"" + endLinger + "\"/>";
+                            wapString += "</characteristic>";
 							I++;
 
                             if (endLinger == "")
@@ -253,10 +253,10 @@ namespace EmailSchedulerService
                 }
             }
 
-            tStr += "</characteristic></wap-provisioningdoc>";
+            wapString += "</characteristic></wap-provisioningdoc>";
 
             XmlDocument doc = new XmlDocument();
-            doc.LoadXml(tStr);
+            doc.LoadXml(wapString);
 
             // All collected account LINGER values are applied in one provisioning call before any
             // sync starts, so each sync uses the new settings.
