@@ -21,12 +21,12 @@ namespace EmailSchedulerService
                 //This section checks to see if another instance of this app is running.
 
                 pHandle = Win32.CoreDLL.CreateEvent(IntPtr.Zero, true, false, "ShowCommandLineEvent");
-                int lret = Marshal.GetLastWin32Error();
+                int lastError = Marshal.GetLastWin32Error();
 
                 // CreateEvent sets the last error to ERROR_ALREADY_EXISTS when the named event
                 // already exists, so zero means no other instance holds it. This relies on the
                 // import recording the last error.
-                if (0 == lret)
+                if (0 == lastError)
                 {
                     //This runs the MainEventWatcher class, which applies the settings and schedules the next run.
 
@@ -357,12 +357,12 @@ namespace EmailSchedulerService
                 //Start Imap application
                 Module[] mod = this.GetType().Assembly.GetModules();
                 string fullyQualified = mod[0].FullyQualifiedName;
-                string nme = mod[0].Name;
+                string exeName = mod[0].Name;
                 // The helper is expected beside this executable. Replace swaps every occurrence of
                 // this file's name in the path.
-                string cutname = fullyQualified.Replace(nme, "ImapIdleService.exe");
+                string imapIdlePath = fullyQualified.Replace(exeName, "ImapIdleService.exe");
                 System.Diagnostics.Process process = new System.Diagnostics.Process();
-                process.StartInfo.FileName = cutname;
+                process.StartInfo.FileName = imapIdlePath;
                 process.Start();
             }
         }
