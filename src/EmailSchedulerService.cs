@@ -370,14 +370,14 @@ namespace EmailSchedulerService
         private void GetSettings()
         {
             // Determine the required StartTime and EndTime...
-            string appName = "HKEY_CURRENT_USER\\Software\\SyteRia\\ES Settings";
-            StartTime = (string)Registry.GetValue(appName, "StartTime", "-1");
-            EndTime = (string)Registry.GetValue(appName, "EndTime", "-1");
+            string key = "HKEY_CURRENT_USER\\Software\\SyteRia\\ES Settings";
+            StartTime = (string)Registry.GetValue(key, "StartTime", "-1");
+            EndTime = (string)Registry.GetValue(key, "EndTime", "-1");
             // The weekend times default to an empty string, and DateTime.Parse throws on that, so
             // these values must be set.
-            StartTimeWE = (string)Registry.GetValue(appName, "StartTimeWE", "");
-            EndTimeWE = (string)Registry.GetValue(appName, "EndTimeWE", "");
-            strDaysOfWeek = (string)Registry.GetValue(appName, "DaysOfWeek", "");
+            StartTimeWE = (string)Registry.GetValue(key, "StartTimeWE", "");
+            EndTimeWE = (string)Registry.GetValue(key, "EndTimeWE", "");
+            strDaysOfWeek = (string)Registry.GetValue(key, "DaysOfWeek", "");
         }
     }
 }
