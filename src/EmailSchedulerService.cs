@@ -285,7 +285,7 @@ namespace EmailSchedulerService
                 // the loop.
                 string AccountName = (string)Registry.GetValue(key, "AccountName", "-1");
                 string Idle = (string)Registry.GetValue("HKEY_CURRENT_USER\\Software\\SyteRia\\ES Settings", "IMAPIDLE", "-1");
-                string iAccountName = (string)Registry.GetValue("HKEY_CURRENT_USER\\Software\\SyteRia\\ES Settings", "IMAPAccountName", "-1");
+                string imapAccountName = (string)Registry.GetValue("HKEY_CURRENT_USER\\Software\\SyteRia\\ES Settings", "IMAPAccountName", "-1");
                 bool forceStartLINGER = false;
 
                 if (Idle != null)
@@ -293,7 +293,7 @@ namespace EmailSchedulerService
                     Idle = Idle.ToLower();
                     // The idle helper's own account is always synced at the start of the period,
                     // even when its linger is 0.
-                    if (Idle == "true" && AccountName == iAccountName)
+                    if (Idle == "true" && AccountName == imapAccountName)
                     {
                         forceStartLINGER = true;
                         imapStillRunning = true;
