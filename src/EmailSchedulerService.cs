@@ -190,14 +190,14 @@ namespace EmailSchedulerService
         private void RunEndProvision()
         {
             string wapString = "<wap-provisioningdoc><characteristic type=\"EMAIL2\">";
-            int I = 0;
+            int accountNumber = 0;
             List<string> syncStart = new List<string>();
 
             while (true)
             {
                 // Accounts are numbered subkeys 0, 1, 2 and so on. The scan stops at the first
                 // missing number, so a gap hides every account after it.
-                string key = "HKEY_CURRENT_USER\\Software\\SyteRia\\ES Settings\\" + I.ToString();
+                string key = "HKEY_CURRENT_USER\\Software\\SyteRia\\ES Settings\\" + accountNumber.ToString();
 
                 // GetValue returns null only when the subkey itself is missing. A missing value
                 // returns the "-1" default.
@@ -212,7 +212,7 @@ namespace EmailSchedulerService
                         {
                             // Accounts with Include set to "False" are left out of the document
                             // but still advance the index.
-                            I++;
+                            accountNumber++;
                         }
                         else
                         {
@@ -221,7 +221,7 @@ namespace EmailSchedulerService
                             wapString += "<characteristic type =\"" + guid +  "\">";
                             wapString += "<parm name=\"LINGER\" value = \"" + endLinger + "\"/>";
                             wapString += "</characteristic>";
-							I++;
+                            accountNumber++;
 
                             if (endLinger == "")
                                 endLinger = "0";
@@ -274,13 +274,13 @@ namespace EmailSchedulerService
         private void RunStartProvision()
         {
             string wapString = "<wap-provisioningdoc><characteristic type=\"EMAIL2\">";
-            int I = 0;
+            int accountNumber = 0;
             List<string> syncStart = new List<string>();
             bool imapStillRunning = false;
 
             while (true)
             {
-                string key = "HKEY_CURRENT_USER\\Software\\SyteRia\\ES Settings\\" + I.ToString();
+                string key = "HKEY_CURRENT_USER\\Software\\SyteRia\\ES Settings\\" + accountNumber.ToString();
                 // This is read before the subkey check, so it can be null for the slot that ends
                 // the loop.
                 string AccountName = (string)Registry.GetValue(key, "AccountName", "-1");
@@ -310,7 +310,7 @@ namespace EmailSchedulerService
                     {
                         if ((string)Registry.GetValue(key, "Include", "-1") == "False")
                         {
-                            I++;
+                            accountNumber++;
                         }
                         else
                         {
@@ -324,7 +324,7 @@ namespace EmailSchedulerService
                             // after provisioning.
                             if ((System.Convert.ToInt32(startLinger) > 0) || forceStartLINGER)
                                 syncStart.Add(AccountName);
-                            I++;
+                            accountNumber++;
                         }
                     }
                     else
