@@ -229,8 +229,7 @@ namespace EmailSchedulerService
                             // Convert.ToInt32 throw before anything is provisioned.
                             if (System.Convert.ToInt32(endLinger) > 0)
                             {
-                                string accountName = (string)Registry.GetValue(key, "AccountName", "-1");
-                                syncStart.Add(accountName);
+                                syncStart.Add((string)Registry.GetValue(key, "AccountName", "-1"));
                             }
 
                             // When the idle helper is enabled, ending the period marks it as not
