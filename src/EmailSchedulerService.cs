@@ -355,13 +355,10 @@ namespace EmailSchedulerService
             {
                 //Start Imap application
                 Module[] mod = this.GetType().Assembly.GetModules();
-                string fullyQualified = mod[0].FullyQualifiedName;
-                string exeName = mod[0].Name;
+                System.Diagnostics.Process process = new System.Diagnostics.Process();
                 // The helper is expected beside this executable. Replace swaps every occurrence of
                 // this file's name in the path.
-                string imapIdlePath = fullyQualified.Replace(exeName, "ImapIdleService.exe");
-                System.Diagnostics.Process process = new System.Diagnostics.Process();
-                process.StartInfo.FileName = imapIdlePath;
+                process.StartInfo.FileName = mod[0].FullyQualifiedName.Replace(mod[0].Name, "ImapIdleService.exe");
                 process.Start();
             }
         }
