@@ -70,8 +70,8 @@ namespace EmailSchedulerService
             // be relaunched.
             string fullyQualified = mod[0].FullyQualifiedName;
             bool todayIsWeekday = false;
-            System.DateTime sT;
-            System.DateTime eT;
+            System.DateTime periodStart;
+            System.DateTime periodEnd;
 
             // The work below runs only when the LastChange value is absent and the default "-1"
             // comes back. If the whole settings key is missing, GetValue returns null, this test
@@ -93,21 +93,21 @@ namespace EmailSchedulerService
                     todayIsWeekday = true;
                     // DateTime.Parse of a time-only string gives today's date, so only TimeOfDay
                     // is meaningful here.
-                    sT = System.DateTime.Parse(StartTime);
-                    eT = System.DateTime.Parse(EndTime);
+                    periodStart = System.DateTime.Parse(StartTime);
+                    periodEnd = System.DateTime.Parse(EndTime);
                    
                 }
                 else
                 {
-                    sT = System.DateTime.Parse(StartTimeWE);
-                    eT = System.DateTime.Parse(EndTimeWE);
+                    periodStart = System.DateTime.Parse(StartTimeWE);
+                    periodEnd = System.DateTime.Parse(EndTimeWE);
                 }
 
                 //time until start of period
-                TimeSpan diffStart = sT.TimeOfDay - System.DateTime.Now.TimeOfDay;
+                TimeSpan diffStart = periodStart.TimeOfDay - System.DateTime.Now.TimeOfDay;
 
                 //time until end of period
-                TimeSpan diffEnd = eT.TimeOfDay - System.DateTime.Now.TimeOfDay;
+                TimeSpan diffEnd = periodEnd.TimeOfDay - System.DateTime.Now.TimeOfDay;
 
                 //Check to see if before e-mail sync hours (weekday and weekend)
                 if (diffStart.Ticks >= 0 && diffEnd.Ticks > 0)
@@ -115,37 +115,37 @@ namespace EmailSchedulerService
                     // Before the period starts, the next run is at today's start time. When the
                     // end is earlier in the day than the start and now falls between them, none of
                     // these branches runs and nothing is scheduled.
-                    Win32Helper.RunAppAtTime(fullyQualified, sT);
+                    Win32Helper.RunAppAtTime(fullyQualified, periodStart);
                 }
                 //Within e-mail sync hours: run again at the end of the period
                 else if (diffStart.Ticks < 0 && diffEnd.Ticks > 0)
                 {
                     // Inside the period, the next run is at today's end time, when the end
                     // provisioning applies.
-                    Win32Helper.RunAppAtTime(fullyQualified, eT);
+                    Win32Helper.RunAppAtTime(fullyQualified, periodEnd);
                 }
                 //Standby position
                 else if (diffStart.Ticks < 0 && diffEnd.Ticks <= 0)
                 {
                     //New Start is at least one day in the future
-                    sT = sT.Add(new TimeSpan(1, 0, 0, 0));
+                    periodStart = periodStart.Add(new TimeSpan(1, 0, 0, 0));
 
                     // If tomorrow leaves the weekday set, tomorrow's run uses the weekend start
                     // instead. For example, a Friday weekday start of 08:00 with a weekend start
                     // of 10:00 gives Saturday 10:00.
-                    if ((todayIsWeekday == true) && (strDaysOfWeek.IndexOf(sT.DayOfWeek.ToString()) == -1))
+                    if ((todayIsWeekday == true) && (strDaysOfWeek.IndexOf(periodStart.DayOfWeek.ToString()) == -1))
                     {
-                        sT = System.DateTime.Parse(StartTimeWE);
-                        sT = sT.Add(new TimeSpan(1, 0, 0, 0));
+                        periodStart = System.DateTime.Parse(StartTimeWE);
+                        periodStart = periodStart.Add(new TimeSpan(1, 0, 0, 0));
                     }
-                    else if ((todayIsWeekday == false) && (strDaysOfWeek.IndexOf(sT.DayOfWeek.ToString()) > -1))
+                    else if ((todayIsWeekday == false) && (strDaysOfWeek.IndexOf(periodStart.DayOfWeek.ToString()) > -1))
                     {
                         // This covers the reverse case: leaving the weekend for a weekday uses the
                         // weekday start time.
-                        sT = System.DateTime.Parse(StartTime);
-                        sT = sT.Add(new TimeSpan(1, 0, 0, 0));
+                        periodStart = System.DateTime.Parse(StartTime);
+                        periodStart = periodStart.Add(new TimeSpan(1, 0, 0, 0));
                     }
-                    Win32Helper.RunAppAtTime(fullyQualified, sT);
+                    Win32Helper.RunAppAtTime(fullyQualified, periodStart);
                 }
                 
             }
@@ -158,25 +158,25 @@ namespace EmailSchedulerService
             //this checks to see if today is a weekday (strDaysOfWeek) and whether to base
             //on weekday or weekend sync times.
 
-            System.DateTime sT;
-            System.DateTime eT;
+            System.DateTime periodStart;
+            System.DateTime periodEnd;
 
             // Matching is by substring of the English DayOfWeek name, so DaysOfWeek can hold names
             // in any order or separator.
             if (strDaysOfWeek.IndexOf(System.DateTime.Now.DayOfWeek.ToString()) > -1)
             {
-                sT = System.DateTime.Parse(StartTime);
-                eT = System.DateTime.Parse(EndTime);
+                periodStart = System.DateTime.Parse(StartTime);
+                periodEnd = System.DateTime.Parse(EndTime);
             }
             else
             {
-                sT = System.DateTime.Parse(StartTimeWE);
-                eT = System.DateTime.Parse(EndTimeWE);
+                periodStart = System.DateTime.Parse(StartTimeWE);
+                periodEnd = System.DateTime.Parse(EndTimeWE);
             }
 
-            TimeSpan diffStart = sT.TimeOfDay - System.DateTime.Now.TimeOfDay;
+            TimeSpan diffStart = periodStart.TimeOfDay - System.DateTime.Now.TimeOfDay;
 
-            TimeSpan diffEnd = eT.TimeOfDay - System.DateTime.Now.TimeOfDay;
+            TimeSpan diffEnd = periodEnd.TimeOfDay - System.DateTime.Now.TimeOfDay;
 
             // Inside the period the start settings apply. In every other case, including exactly
             // at the start time, the end settings apply.
