@@ -234,10 +234,10 @@ namespace EmailSchedulerService
 
                             // When the idle helper is enabled, ending the period marks it as not
                             // running.
-                            string Idle = (string)Registry.GetValue("HKEY_CURRENT_USER\\Software\\SyteRia\\ES Settings", "IMAPIDLE", "-1");
+                            string imapIdle = (string)Registry.GetValue("HKEY_CURRENT_USER\\Software\\SyteRia\\ES Settings", "IMAPIDLE", "-1");
 
-                            if (Idle != null)
-                                if (Idle == "True" || Idle == "true")
+                            if (imapIdle != null)
+                                if (imapIdle == "True" || imapIdle == "true")
                                     Registry.SetValue("HKEY_CURRENT_USER\\Software\\SyteRia\\ES Settings", "IMAPRunning", "False");
                         }
                     }
@@ -282,17 +282,17 @@ namespace EmailSchedulerService
                 string key = "HKEY_CURRENT_USER\\Software\\SyteRia\\ES Settings\\" + accountNumber.ToString();
                 // This is read before the subkey check, so it can be null for the slot that ends
                 // the loop.
-                string AccountName = (string)Registry.GetValue(key, "AccountName", "-1");
-                string Idle = (string)Registry.GetValue("HKEY_CURRENT_USER\\Software\\SyteRia\\ES Settings", "IMAPIDLE", "-1");
+                string accountName = (string)Registry.GetValue(key, "AccountName", "-1");
+                string imapIdle = (string)Registry.GetValue("HKEY_CURRENT_USER\\Software\\SyteRia\\ES Settings", "IMAPIDLE", "-1");
                 string imapAccountName = (string)Registry.GetValue("HKEY_CURRENT_USER\\Software\\SyteRia\\ES Settings", "IMAPAccountName", "-1");
                 bool forceStartLINGER = false;
 
-                if (Idle != null)
+                if (imapIdle != null)
                 {
-                    Idle = Idle.ToLower();
+                    imapIdle = imapIdle.ToLower();
                     // The idle helper's own account is always synced at the start of the period,
                     // even when its linger is 0.
-                    if (Idle == "true" && AccountName == imapAccountName)
+                    if (imapIdle == "true" && accountName == imapAccountName)
                     {
                         forceStartLINGER = true;
                         imapStillRunning = true;
@@ -322,7 +322,7 @@ namespace EmailSchedulerService
                             // Accounts whose linger is above zero are queued for an immediate sync
                             // after provisioning.
                             if ((System.Convert.ToInt32(startLinger) > 0) || forceStartLINGER)
-                                syncStart.Add(AccountName);
+                                syncStart.Add(accountName);
                             accountNumber++;
                         }
                     }
