@@ -263,9 +263,9 @@ namespace EmailSchedulerService
 
             System.Diagnostics.Debug.WriteLine(System.DateTime.Now.ToLongTimeString() + ": Ran End Provision");
 
-            foreach (string a in syncStart)
+            foreach (string accountName in syncStart)
             {
-                MailSyncMessages(a, 0x00000009);
+                MailSyncMessages(accountName, 0x00000009);
             }
 
         }
@@ -285,7 +285,7 @@ namespace EmailSchedulerService
                 string accountName = (string)Registry.GetValue(key, "AccountName", "-1");
                 string imapIdle = (string)Registry.GetValue("HKEY_CURRENT_USER\\Software\\SyteRia\\ES Settings", "IMAPIDLE", "-1");
                 string imapAccountName = (string)Registry.GetValue("HKEY_CURRENT_USER\\Software\\SyteRia\\ES Settings", "IMAPAccountName", "-1");
-                bool forceStartLINGER = false;
+                bool forceSync = false;
 
                 if (imapIdle != null)
                 {
@@ -294,7 +294,7 @@ namespace EmailSchedulerService
                     // even when its linger is 0.
                     if (imapIdle == "true" && accountName == imapAccountName)
                     {
-                        forceStartLINGER = true;
+                        forceSync = true;
                         imapStillRunning = true;
                         Registry.SetValue("HKEY_CURRENT_USER\\Software\\SyteRia\\ES Settings", "IMAPRunning", "true");
                     }
@@ -321,7 +321,7 @@ namespace EmailSchedulerService
                                 startLinger = "0";
                             // Accounts whose linger is above zero are queued for an immediate sync
                             // after provisioning.
-                            if ((System.Convert.ToInt32(startLinger) > 0) || forceStartLINGER)
+                            if ((System.Convert.ToInt32(startLinger) > 0) || forceSync)
                                 syncStart.Add(accountName);
                             accountNumber++;
                         }
@@ -346,9 +346,9 @@ namespace EmailSchedulerService
 
             System.Diagnostics.Debug.WriteLine(System.DateTime.Now.ToLongTimeString() + ": Ran Start Provision");
             
-            foreach (string a in syncStart)
+            foreach (string accountName in syncStart)
             {
-                MailSyncMessages(a, 0x00000009);
+                MailSyncMessages(accountName, 0x00000009);
             }
 
             if (imapStillRunning)
